@@ -24,7 +24,7 @@ namespace SynthSaver
 
         public Choreo(float aspect, Settings st) { Aspect = aspect; dens = st.DensityScale; sceneLen = st.SceneSeconds; BuildCurves(); }
 
-        static float Hash(int i, int salt) => F(Math.Sin(i * 12.9898 + salt * 78.233) * 43758.5453);
+        static float Hash(int i, int salt) => Fract(Math.Sin(i * 12.9898 + salt * 78.233) * 43758.5453);
         static float Smooth(float x) { x = Math.Max(0f, Math.Min(1f, x)); return x * x * (3f - 2f * x); }
         static float Sin(double x) => (float)Math.Sin(x);
         static float Cos(double x) => (float)Math.Cos(x);
@@ -83,7 +83,7 @@ namespace SynthSaver
                 -0.10f, 0.78f,-0.45f, 0.60f,-0.70f, 0.20f,-0.50f, 0.35f, 0.05f, 0.52f, 0.05f, 0.20f,-0.02f,-0.40f,-0.06f,-1.00f}, 0.85f, 0f);
         }
 
-        static float F(double x) { return (float)(x - Math.Floor(x)); }
+        static float Fract(double x) { return (float)(x - Math.Floor(x)); }
 
         static int SunCell(V3 g, float t)
         {
