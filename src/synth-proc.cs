@@ -52,9 +52,9 @@ namespace SynthSaver
         // ---- Timeline ----
         public void Timeline(double t, out int scene, out float local, out float blend)
         {
-            float len = sceneLen; double x = t / len; scene = (int)Math.Floor(x) % 3;
-            local = (float)(t - Math.Floor(x) * len);
-            blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+            double x = t / sceneLen; scene = (int)Math.Floor(x) % 3;
+            local = (float)(t - Math.Floor(x) * sceneLen);
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
 
         public float[] Palette(double t)
@@ -122,7 +122,7 @@ namespace SynthSaver
                     else if (Upright(k)) dst[li].R = Q.Axis(new V3(0f, 1f, 0f), t * 0.8f + li);
                     else dst[li].R = Q.Axis(new V3(0f, 1f, 0f), t * 1.2f + li) * Q.Axis(new V3(1f, 0f, 0f), 0.3f * Sin(t + li));
                     float fade = Smooth(m / 0.25f) * (1f - Smooth((m - 0.93f) / 0.07f));
-                    dst[li].S = 0.13f / dens * fade * 1.0f;
+                    dst[li].S = 0.13f / dens * fade;
                     dst[li].Glow = 0.4f + 1.5f * Beat(t - (1f - m) * 0.6f);
                     dst[li].Calm = 0.9f;
                 }
@@ -132,7 +132,6 @@ namespace SynthSaver
 
         int SceneDance(bool toB, float t)
         {
-            float aspect = Aspect;
             int per = Math.Max(KINDS, (int)Math.Round(18f / dens));
             int n = 1 + 5 * per;
             Ensure(n);
@@ -147,7 +146,7 @@ namespace SynthSaver
 
             for (int ring = 0; ring < 5; ring++)
             {
-                float R = (0.7f + 0.26f * ring) * Math.Min(1.3f, aspect / 1.3f);
+                float R = (0.7f + 0.26f * ring) * Math.Min(1.3f, Aspect / 1.3f);
                 float tilt = 0.35f + 0.25f * Sin(ring * 1.9 + t * 0.07);
                 float dir = 0.12f * t * (ring % 2 == 0 ? 1 : -1) + ring;
                 float spin = ring * 0.7f + 0.05f * t;
@@ -218,10 +217,9 @@ namespace SynthSaver
 
         int SceneQuilt(bool toB, float t, float lt)
         {
-            float aspect = Aspect;
             float half = 1f;
             float pitch = 0.235f * dens;
-            int cols = (int)Math.Ceiling(2f * aspect / pitch);
+            int cols = (int)Math.Ceiling(2f * Aspect / pitch);
             int rows = (int)Math.Ceiling(2f * half / pitch);
             int n = cols * rows;     // the lattice
             Ensure(n);
@@ -230,7 +228,7 @@ namespace SynthSaver
             int perRing = (n + 3 - 1) / 3;           // 3 interleaved strands along the loop
             float cyc = Mod(lt, CYC);
             float morph = Morph(cyc);
-            float diag = (float)Math.Sqrt(aspect * aspect + half * half);
+            float diag = (float)Math.Sqrt(Aspect * Aspect + half * half);
             for (int idx = 0; idx < n; idx++)
             {
                 int u = idx % cols, v = idx / cols;
@@ -241,7 +239,7 @@ namespace SynthSaver
                 bool solid = cellKind > 0;
                 bool star = cellKind == 0 && Hash(idx, 61) > 0.86f;
                 float beat = Beat(t - start.Len * 0.6f);
-                float swp = (start.X + aspect) / (2f * aspect);
+                float swp = (start.X + Aspect) / (2f * Aspect);
                 float noise = Sin(swp * 6.0 - t * 1.0 + start.Y * 1.7);
                 float noise2 = Cos(swp * 6.0 - t * 1.0 + start.Y * 1.7);
                 float phase = star ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(idx, 12) * 40f), 4) : 0f;  // twinkle of the rare star cells
