@@ -5,7 +5,7 @@ namespace SynthSaver.Tests
 {
     public class ChoreoTests
     {
-        const float Len = 20f;
+        static readonly float Len = new Settings().SceneSeconds;
         static Choreo New() => new Choreo(4f / 3f, new Settings());
         static void Near(V3 e, V3 v) { Assert.Equal(e.X, v.X, 4); Assert.Equal(e.Y, v.Y, 4); Assert.Equal(e.Z, v.Z, 4); }
 
